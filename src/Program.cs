@@ -57,9 +57,8 @@ namespace WindowsFormsApp1
             byte[] bytes = Encoding.UTF8.GetBytes(str);
             for (int i = 0; i < bytes.Length; i++)
             {
-                // Hex digits are not padded, so bytes below 0x10 become one digit, for example
-                // "%a" instead of "%0a".
-                builder.Append("%" + Convert.ToString(bytes[i], 16));
+                // Each byte gives two hex digits, for example "%0a".
+                builder.Append("%" + bytes[i].ToString("x2"));
             }
             return builder.ToString();
         }

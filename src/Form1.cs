@@ -113,6 +113,7 @@ namespace WindowsFormsApp1
                 if (ofd.ShowDialog() == DialogResult.OK)
                 {
                     var paths = ofd.FileNames;
+                    prevPath = Path.GetDirectoryName(ofd.FileName);
                     for (int i = 0; i < paths.Length; i++)
                     {
                         UnSecurity(paths[i]);

@@ -187,6 +187,11 @@ namespace WindowsFormsApp1
                 string[] infos = File.ReadAllLines(txtPath);
                 Add2ListBox(infos[0], infos[1], infos[2], infos[3], infos[4], infos[5], infos[6], docxPath);
             }
+            else
+            {
+                // No docx, no row: the archive leaves unSecPaths as well.
+                unSecPaths.Remove(tempPathList);
+            }
         }
 
 
@@ -338,10 +343,10 @@ namespace WindowsFormsApp1
                             cell.SetCellValue("打开报告");
                             XSSFHyperlink link = new XSSFHyperlink(HyperlinkType.Unknown);
 
-                            // The link points to the first extracted file, which need not be the
-                            // docx. A row with no paths gets no link and no style.
+                            // The link points to the row's docx, picked as UnSecurity picks it. A
+                            // row with no paths gets no link and no style.
                             if (unSecPaths[i].Count > 0){
-                                link.Address = unSecPaths[i][0];
+                                link.Address = unSecPaths[i].FindLast(path => path.Contains(".docx"));
                             } else
                             {
                                 MessageBox.Show("第" + i.ToString() + "条数据不合法");

@@ -272,7 +272,7 @@ namespace WindowsFormsApp1
                 ErrorToJson(jsonDestPath, ex);
             }
             // 为了解决进程不结束的问题，需要主动结束资源.
-            Directory.Delete(Path.GetDirectoryName(jsonSourcePath));
+            Directory.Delete(tempDest, true);
 
             // In this mode Main never calls Application.Run, so this Exit mainly matters to the
             // timer thread.
@@ -283,9 +283,8 @@ namespace WindowsFormsApp1
 
         private static void ErrorToJson(string jsonDestPath, Exception ex)
         {
-            // The exception message goes into the JSON without escaping. A quote or backslash in
-            // it yields invalid JSON.
-            string outputcode = string.Format("{{ \"data\":{{ \"basescore\":\"0\",\"errorid\":1007,\"remark\":\"{0}\"}}}}", ex.Message);
+            // The exception message is escaped as a JSON string.
+            string outputcode = string.Format("{{ \"data\":{{ \"basescore\":\"0\",\"errorid\":1007,\"remark\":\"{0}\"}}}}", System.Web.HttpUtility.JavaScriptStringEncode(ex.Message));
 
             File.WriteAllText(jsonDestPath, outputcode, Encoding.UTF8);
 

@@ -10,6 +10,7 @@ namespace WindowsFormsApp1.Tests
 {
     public class FormTests
     {
+        static readonly string[] Titles = new[] { "账号", "姓名", "性别", "学校", "团队", "成绩", "时长", "实训报告" };
         readonly Archives archives = new Archives();
 
         static Form1 Show()
@@ -63,7 +64,7 @@ namespace WindowsFormsApp1.Tests
             }
 
             Assert.Equal("BFEvaluateKey", title);
-            Assert.Equal(new[] { "账号", "姓名", "性别", "学校", "团队", "成绩", "时长", "实训报告" }, columns);
+            Assert.Equal(Titles, columns);
             Assert.Equal(new[] { "打开", "导出Excel表格", "生成解密失败表" }.OrderBy(t => t), buttons);
         }
 
@@ -129,7 +130,7 @@ namespace WindowsFormsApp1.Tests
             }
 
             ISheet sheet = ReadSheet(xlsx);
-            Assert.Equal(new[] { "账号", "姓名", "性别", "学校", "团队", "成绩", "时长", "实训报告" },
+            Assert.Equal(Titles,
                 sheet.GetRow(0).Cells.Select(c => c.StringCellValue));
             Assert.Equal(2, sheet.LastRowNum);
             string[] accounts = { "stu001", "stu002" };

@@ -89,10 +89,10 @@ namespace WindowsFormsApp1
 
                 File.WriteAllText(jsonPath, outputcode, Encoding.UTF8);
 
-                // Exit only stops message loops, and in headless mode none is running. It may not
-                // end a process still blocked in the unzip.
+                // Exit only stops message loops, and in headless mode none is running, so the
+                // process is ended as well, even while it is still blocked in the unzip.
                 Application.Exit();
-                Application.Exit();
+                Environment.Exit(0);
             }
 
         }

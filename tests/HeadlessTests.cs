@@ -19,14 +19,19 @@ namespace WindowsFormsApp1.Tests
         }
 
         // Runs the built program with three arguments, as a calling program does.
-        int Run(string archive, string json)
+        int Run(string archive, string json, int seconds = 60)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BFEvaluateKey.exe") + "\" \"" + archive + "\" unused \"" + json + "\"");
             start.UseShellExecute = false;
             start.EnvironmentVariables["TMPDIR"] = tempFolder;
             using (Process process = Process.Start(start))
             {
-                Assert.True(process.WaitForExit(60000));
+                bool exited = process.WaitForExit(seconds * 1000);
+                if (!exited)
+                {
+                    process.Kill();
+                }
+                Assert.True(exited);
                 return process.ExitCode;
             }
         }
@@ -61,6 +66,11 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal(0, Run(archives.Make("nojson.bfd", "学生信息.txt", Archives.Info("stu001"), "r.docx", "x"), json));
             Assert.Equal(1007, Data(json)["errorid"]);
             Assert.Equal("0", Data(json)["basescore"]);
+
+            // Here nothing closes the error box of an archive that is no zip, so the run lasts
+            // until the 120-s timeout, which must write its result and end the process.
+            Assert.Equal(0, Run(archives.NotZip("bad.bfd"), json, 180));
+            Assert.Equal(2001, Data(json)["errorid"]);
             Assert.Empty(Directory.GetFileSystemEntries(tempFolder));
         }
 

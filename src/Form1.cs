@@ -172,7 +172,7 @@ namespace WindowsFormsApp1
             }
             if (txtPath == null)
             {
-                MessageBox.Show(string.Concat("1", destPath, "文件损坏,解密失败"));
+                MessageBox.Show("1" + destPath + "文件损坏,解密失败");
                 // Undoes the Add above so that unSecPaths keeps its alignment with the list rows.
                 unSecPaths.Remove(tempPathList);
                 failDataList.Add(pathItem);
@@ -397,11 +397,11 @@ namespace WindowsFormsApp1
             string file = string.Empty;
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.Filter = "导出excel表格|*.xlsx";
-            sfd.FileName = string.Format("实训报告汇总表格");
+            sfd.FileName = "实训报告汇总表格";
             sfd.DefaultExt = "xlsx";
             if (sfd.ShowDialog() == DialogResult.OK)
             {
-                file = sfd.FileName.ToString();
+                file = sfd.FileName;
                 DoExport(this.listView1, file);
             }
         }
@@ -411,18 +411,18 @@ namespace WindowsFormsApp1
             // failDataList is never null, so only the count check does any work here.
             if (failDataList.Count == 0 || failDataList == null)
             {
-                MessageBox.Show(string.Format("没有解密失败文件"));
+                MessageBox.Show("没有解密失败文件");
                 return;
             }   
 
             string file = string.Empty;
             SaveFileDialog sfd = new SaveFileDialog();
             sfd.Filter = "解密失败文件列表|*.xlsx";
-            sfd.FileName = string.Format("解密失败文件表");
+            sfd.FileName = "解密失败文件表";
             sfd.DefaultExt = "xlsx";
             if (sfd.ShowDialog() == DialogResult.OK)
             {
-                file = sfd.FileName.ToString();
+                file = sfd.FileName;
             } else
             {
                 return;
